@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,7 +18,7 @@ namespace VersionChecker
 {
     public partial class Form1 : Form
     {
-        private string strPath_Common = @"C:\Landero\";
+        private string strPath_Common = ConfigurationManager.AppSettings["strPath_Common"] ?? @"C:\Landero\";
 
         private string strParam;
 
@@ -27,17 +28,17 @@ namespace VersionChecker
         private string strPCVer;
         private string strHeaderVer;
 
-        private string FtpServerIP =
+        private string FtpServerIP = ConfigurationManager.AppSettings["FtpServerIP"] ??
             "m2Bxfy+jrliN0IM5XO2oB+hBkCU1H8OkcEk8NAYBRD+bAGsNsTgylMMj+oq7sCNn";
-        private string FtpServerID =
+        private string FtpServerID = ConfigurationManager.AppSettings["FtpServerID"] ??
             "ubmQEOsmWW7EcbLpem9AwsLseZeCnhGOg2+F8T6ULDQ=";
-        private string FtpServerPW =
+        private string FtpServerPW = ConfigurationManager.AppSettings["FtpServerPW"] ??
             "YzKJ4QvW4jvk8XNkN8ilJVv5nDeS/uM6XOtk4jN3qKk=";
         private string strFtpServerIP;
         private string strFtpServerID;
         private string strFtpServerPW;
 
-        private string Esmanager_LastVersion_Path_InFtp =
+        private string Esmanager_LastVersion_Path_InFtp = ConfigurationManager.AppSettings["Esmanager_LastVersion_Path_InFtp"] ??
             "y0FRNiQP3iSisoVu5D3t7EMdLpRZSAgxfOcceUNujpMZB4mgMOwXDebNkjJodDVXeFKMbeIhLYLlecFvUNdKDQ==";
         private string strA;
 
@@ -77,7 +78,7 @@ namespace VersionChecker
                         strFtpServerID = Decrypt(FtpServerID, strGetKey);
                         strFtpServerPW = Decrypt(FtpServerPW, strGetKey);
 
-                        string strEsmanager_Path = strPath_Common + @"Manager\ESManager\";
+                        string strEsmanager_Path = Path.Combine(strPath_Common, "Manager", "ESManager") + Path.DirectorySeparatorChar;
 
                         string strEsmanager_LastVersion_Path = Decrypt(Esmanager_LastVersion_Path_InFtp,
                             strGetKey);
