@@ -45,11 +45,12 @@ def publish(ftp, version):
     for old in glob.glob(os.path.join(folder, "*.zip")):
         os.remove(old)
     name = "ESManager%s" % version
-    build_esmanager(os.path.join(folder, name + ".exe"))
-    with zipfile.ZipFile(os.path.join(folder, name + ".zip"), "w") as zip:
-        zip.write(os.path.join(folder, name + ".exe"), name + ".exe")
-    os.remove(os.path.join(folder, name + ".exe"))
-    return os.path.join(folder, name + ".zip")
+    exe, published = os.path.join(folder, name + ".exe"), os.path.join(folder, name + ".zip")
+    build_esmanager(exe)
+    with zipfile.ZipFile(published, "w") as zip:
+        zip.write(exe, name + ".exe")
+    os.remove(exe)
+    return published
 
 
 def install(root):

@@ -38,6 +38,11 @@ def run(path, args, error=False):
         process.kill()
 
 
+def recorded_args(vc):
+    """Waits for the ESManager stand-in to record the arguments it was started with."""
+    return wait_for(lambda: os.path.exists(vc.exe("ESManager.args")) and read(vc.exe("ESManager.args")))
+
+
 @pytest.fixture
 def vc(tmp_path):
     """ESManager10001.exe and ESManager.exe installed in root/Manager/ESManager/, the stand-in servers running."""
@@ -61,7 +66,7 @@ def test_update_replaces_installed_version_and_starts_esmanager(vc):
     with start.zipfile.ZipFile(start.publish(vc.ftp, "10002"), "a") as zip:
         zip.writestr("ESManager.cfg", "second file")
     run(vc.path, ["PARAM"])
-    assert wait_for(lambda: os.path.exists(vc.exe("ESManager.args")) and read(vc.exe("ESManager.args"))) == ARGS
+    assert recorded_args(vc) == ARGS
     files = set(os.listdir(vc.folder))
     assert {"ESManager10002.exe", "ESManager.cfg"} <= files
     assert not {"ESManager10001.exe", "ESManager10002.zip"} & files
@@ -72,7 +77,7 @@ def test_current_version_is_not_downloaded(vc):
     start.publish(vc.ftp, "10001")
     installed = read(vc.exe("ESManager.exe"), "rb")
     run(vc.path, ["PARAM"])
-    assert wait_for(lambda: os.path.exists(vc.exe("ESManager.args")) and read(vc.exe("ESManager.args"))) == ARGS
+    assert recorded_args(vc) == ARGS
     assert "RETR" not in read(vc.ftp_log)
     assert read(vc.exe("ESManager.exe"), "rb") == installed == read(vc.exe("ESManager10001.exe"), "rb")
 
