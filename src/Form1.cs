@@ -54,7 +54,6 @@ namespace VersionChecker
             Opacity = 0;
             ShowInTaskbar = false;
 
-            Activated += new EventHandler(AfterLoading);
             string[] commands = Environment.GetCommandLineArgs();
 
             if (!(commands[0].Contains('\\')))
@@ -69,6 +68,7 @@ namespace VersionChecker
                     if (!(commands[1] == null))
                     {
                         string stringKey = await CallRestfulApiInWinform.RestHelper.Key();
+                        Activated += new EventHandler(AfterLoading);
                         string strJson = stringKey;
                         var jdoNobelPrize = JObject.Parse(strJson);
 

@@ -1,6 +1,7 @@
 """Runs the built VersionChecker under Mono and Xvfb the way start.py launches it, against the stand-ins in stubs/."""
 import os
 import shutil
+import signal
 import subprocess
 import time
 import types
@@ -25,14 +26,20 @@ def read(path, mode="r"):
         return f.read()
 
 
-def run(path, args, error=False):
-    """Starts VersionChecker; where an error is expected, presses OK in its Error window. Waits for its end."""
+def windows(name):
+    return wait_for(lambda: subprocess.run(["xdotool", "search", "--name", name],
+                                           capture_output=True, text=True).stdout.split())
+
+
+def run(path, args, error=False, meanwhile=None):
+    """Starts VersionChecker and calls meanwhile; where an error is expected, presses OK in its Error window.
+    Waits for its end."""
     process = start.launch(path, args)
     try:
+        if meanwhile:
+            meanwhile()
         if error:
-            window = wait_for(lambda: subprocess.run(["xdotool", "search", "--name", "^Error$"],
-                                                     capture_output=True, text=True).stdout.split())
-            subprocess.run(["xdotool", "key", "--window", window[0], "Return"], check=True)
+            subprocess.run(["xdotool", "key", "--window", windows("^Error$")[0], "Return"], check=True)
         process.wait(timeout=30)
     finally:
         process.kill()
@@ -73,10 +80,20 @@ def test_update_replaces_installed_version_and_starts_esmanager(vc):
     assert read(vc.exe("ESManager.exe"), "rb") == read(vc.exe("ESManager10002.exe"), "rb")
 
 
-def test_current_version_is_not_downloaded(vc):
+def focus_form_while_key_is_asked(vc):
+    """Holds the key server's answer until VersionChecker's form has had the focus for a second."""
+    vc.servers[0].send_signal(signal.SIGSTOP)
+    for window in windows("^Form1$"):
+        subprocess.run(["xdotool", "windowfocus", window])
+    time.sleep(1)
+    vc.servers[0].send_signal(signal.SIGCONT)
+
+
+@pytest.mark.parametrize("focused", [False, True], ids=["unfocused", "form focused while the key is asked"])
+def test_current_version_is_not_downloaded(vc, focused):
     start.publish(vc.ftp, "10001")
     installed = read(vc.exe("ESManager.exe"), "rb")
-    run(vc.path, ["PARAM"])
+    run(vc.path, ["PARAM"], meanwhile=focused and (lambda: focus_form_while_key_is_asked(vc)))
     assert recorded_args(vc) == ARGS
     assert "RETR" not in read(vc.ftp_log)
     assert read(vc.exe("ESManager.exe"), "rb") == installed == read(vc.exe("ESManager10001.exe"), "rb")
