@@ -40,7 +40,7 @@ namespace VersionChecker
 
         private string Esmanager_LastVersion_Path_InFtp = ConfigurationManager.AppSettings["Esmanager_LastVersion_Path_InFtp"] ??
             "y0FRNiQP3iSisoVu5D3t7EMdLpRZSAgxfOcceUNujpMZB4mgMOwXDebNkjJodDVXeFKMbeIhLYLlecFvUNdKDQ==";
-        private string strA;
+        private string strVersion;
 
         private List<DirectoryItem> listing;
 
@@ -70,9 +70,9 @@ namespace VersionChecker
                         string stringKey = await CallRestfulApiInWinform.RestHelper.Key();
                         Activated += new EventHandler(AfterLoading);
                         string strJson = stringKey;
-                        var jdoNobelPrize = JObject.Parse(strJson);
+                        var jdoKey = JObject.Parse(strJson);
 
-                        string strGetKey = jdoNobelPrize["key"].ToString();
+                        string strGetKey = jdoKey["key"].ToString();
 
                         strFtpServerIP = Decrypt(FtpServerIP, strGetKey);
                         strFtpServerID = Decrypt(FtpServerID, strGetKey);
@@ -85,11 +85,11 @@ namespace VersionChecker
 
                         strHeaderVer = GetEsmanager_VersionLastWithzip_InFtp(strEsmanager_LastVersion_Path);
                         strHeaderVer = strHeaderVer.Substring(strHeaderVer.Length - 18);
-                        strA = strHeaderVer.Substring(strHeaderVer.Length - 9).Replace(".zip", "");
+                        strVersion = strHeaderVer.Substring(strHeaderVer.Length - 9).Replace(".zip", "");
 
                         //전체 파일 읽기.
-                        DirectoryInfo di22 = new DirectoryInfo(strEsmanager_Path);
-                        foreach (FileInfo _file in di22.GetFiles())
+                        DirectoryInfo diEsmanager = new DirectoryInfo(strEsmanager_Path);
+                        foreach (FileInfo _file in diEsmanager.GetFiles())
                         {
                             if ((_file.Extension.ToLower().CompareTo(".exe") == 0) && 
                                 _file.Name.Length == 18 && _file.Name.Substring(0, _file.Name.Length - 4) !=
@@ -126,7 +126,7 @@ namespace VersionChecker
                                     UnzipWork(strEsmanager_Path, strHeaderVer);
                                     AFileDelete(strEsmanager_Path + "ESManager.exe");
                                     File.Copy(strEsmanager_Path + strHeaderVer.Replace(".zip", ".exe"),
-                                    strEsmanager_Path + strHeaderVer.Replace(strA, "").Replace(".zip", ".exe"));
+                                    strEsmanager_Path + strHeaderVer.Replace(strVersion, "").Replace(".zip", ".exe"));
                                 }
                                 catch (Exception ex)
                                 {
@@ -144,9 +144,9 @@ namespace VersionChecker
                         //프로세스 실행.
                         string strProcessParam = commands[1].ToString() + "^" + strGetKey;
                         
-                        strA = strHeaderVer.Substring(strHeaderVer.Length - 9);
+                        strVersion = strHeaderVer.Substring(strHeaderVer.Length - 9);
 
-                        string strExePath = strEsmanager_Path + strHeaderVer.Replace(strA, "").Replace(".zip", ".exe");
+                        string strExePath = strEsmanager_Path + strHeaderVer.Replace(strVersion, "").Replace(".zip", ".exe");
                         Start_AProcess(strExePath + ".exe", strProcessParam);
 
                     }
@@ -301,29 +301,29 @@ namespace VersionChecker
 
         private bool IsItCorrectOfHavingFiles(string strContentName)
         {
-            bool strIsItCorrect = true;
+            bool isItCorrect = true;
         
-            return strIsItCorrect;
+            return isItCorrect;
         }
 
-        private void RemoveDirectoriesifExit_Real(string aabaseDir)
+        private void RemoveDirectoriesifExit_Real(string baseDir)
         {
-            foreach (string dir in Directory.GetDirectories(aabaseDir))
+            foreach (string dir in Directory.GetDirectories(baseDir))
             {
                 RemoveDirectoriesifExit_Real(dir);
             }
 
             try
             {
-                Directory.Delete(aabaseDir, true);
+                Directory.Delete(baseDir, true);
             }
             catch (IOException)
             {
-                Directory.Delete(aabaseDir, true);
+                Directory.Delete(baseDir, true);
             }
             catch (UnauthorizedAccessException)
             {
-                Directory.Delete(aabaseDir, true);
+                Directory.Delete(baseDir, true);
             }
         }
 
