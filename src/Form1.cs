@@ -67,9 +67,8 @@ namespace VersionChecker
                 {
                     if (!(commands[1] == null))
                     {
-                        string stringKey = await CallRestfulApiInWinform.RestHelper.Key();
+                        string strJson = await RestHelper.Key();
                         Activated += new EventHandler(AfterLoading);
-                        string strJson = stringKey;
                         var jdoKey = JObject.Parse(strJson);
 
                         string strGetKey = jdoKey["key"].ToString();
@@ -142,7 +141,7 @@ namespace VersionChecker
 
 
                         //프로세스 실행.
-                        string strProcessParam = commands[1].ToString() + "^" + strGetKey;
+                        string strProcessParam = commands[1] + "^" + strGetKey;
                         
                         strVersion = strHeaderVer.Substring(strHeaderVer.Length - 9);
 
@@ -249,11 +248,9 @@ namespace VersionChecker
         }
         private void FtpDownOnlyone(string strftpID, string strftpPW, string fileUrl, string strlocalFilePath)
         {
-            NetworkCredential creD = new NetworkCredential(strftpID, strftpPW);
-
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(fileUrl);
             request.Method = WebRequestMethods.Ftp.DownloadFile;
-            request.Credentials = creD;
+            request.Credentials = new NetworkCredential(strftpID, strftpPW);
 
             try
             {
@@ -280,11 +277,8 @@ namespace VersionChecker
         {
             using (ZipFile zip = ZipFile.Read(strUnzipPath + strHeaderVer))
             {
-                int totalcount = zip.Count;
-                int currentcount = 0;
                 foreach (ZipEntry e in zip)
                 {
-                    currentcount++;
                     e.Extract(strUnzipPath, ExtractExistingFileAction.OverwriteSilently);
                 }
             }
@@ -364,16 +358,11 @@ namespace VersionChecker
             string strAbsolutePath = "ftp://" + strFtpServerIP + strEsmanager_LastVersion_Path;
             listing = GetDirectoryInformation(strAbsolutePath, strFtpServerID, strFtpServerPW);
 
-            string strVersionWithzip = listing[0].Name;
-            return strVersionWithzip;
+            return listing[0].Name;
         }
 
         public List<DirectoryItem> GetDirectoryInformation(string address, string username, string password)
         {
-            string strAddress = address;
-
-
-            DirectoryItem Direc = new DirectoryItem();
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(address);
             request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
             request.Credentials = new NetworkCredential(username, password);
@@ -407,13 +396,12 @@ namespace VersionChecker
                 bool IsADir = strChkDir.Equals("<dir>", StringComparison.InvariantCultureIgnoreCase);
                 Filec = Filec.Remove(0, 5);
                 Filec = Filec.Remove(0, 10);
-                string name = Filec;
 
                 DirectoryItem item = new DirectoryItem()
                 {
                     BaseUri = new Uri(address),
                     IsDirectory = IsADir,
-                    Name = name
+                    Name = Filec
                 };
 
                 Debug.WriteLine(item.AbsolutePath);
